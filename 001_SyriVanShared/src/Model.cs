@@ -19,7 +19,8 @@ public sealed record Packet(
     int Y = 0,
     int Code = 0,
     bool Down = false,
-    long Size = 0);
+    long Size = 0,
+    byte[]? Binary = null);
 
 public static class Protocol
 {
@@ -27,6 +28,8 @@ public static class Protocol
     /// Upper bound for one framed message, checked on both send and receive.
     /// </summary>
     public const int MaxMessage = 8 * 1024 * 1024;
+    /// <summary>Login version both sides must speak; SessionAuth compares it exactly.</summary>
+    public const string Version = "2.5";
     public static byte[] Proof(string password, byte[] salt, byte[] nonce, string request)
     {
         // The password-derived key is wiped as soon as the HMAC over nonce plus request is

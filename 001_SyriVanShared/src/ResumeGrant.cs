@@ -29,7 +29,7 @@ public sealed record ResumeGrant(string Ticket, string Secret, string Host, stri
         using var hash = SHA256.Create();
         // Host case and pin case are normalised first, so "Relay.Example" and "relay.example" give
         // the same 64-hex scope.
-        return Convert.ToHexString(hash.ComputeHash(
+        return SyriVan.Compatibility.Compat.ToHex(hash.ComputeHash(
             Encoding.UTF8.GetBytes(profile.Host.ToLowerInvariant() + "|" + profile.Port + "|" +
             profile.CertificateSha256.ToUpperInvariant() + "|" + profile.RelayKey)));
     }

@@ -8,6 +8,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using SyriVan.Compatibility;
 
 namespace SyriVan.Shared;
 public sealed class DeferredFilePath(Func<Task<string>> fetch)
@@ -75,7 +76,7 @@ public sealed class DeferredFiles:IDisposable
   bool ok;
   // A result counts only when the digest is exactly 32 bytes, matches in fixed time, and the byte
   // count equals the offered size. Anything else deletes the file and faults the waiting fetch.
-  lock(d){byte[]actual=d.Hash.GetHashAndReset();ok=packet.Binary!.Length==32&&CryptographicOperations.FixedTimeEquals(actual,packet.Binary);d.File!.Dispose();d.File=null;if(!ok||d.Bytes!=d.Size){try{File.Delete(d.Path);}catch(IOException){}d.Done.TrySetException(new IOException("Descarga incompleta o alterada."));}else d.Done.TrySetResult(d.Path);}
+  lock(d){byte[]actual=d.Hash.GetHashAndReset();ok=packet.Binary!.Length==32&&Compat.FixedTimeEquals(actual,packet.Binary);d.File!.Dispose();d.File=null;if(!ok||d.Bytes!=d.Size){try{File.Delete(d.Path);}catch(IOException){}d.Done.TrySetException(new IOException("Descarga incompleta o alterada."));}else d.Done.TrySetResult(d.Path);}
   if(!ok||d.Bytes!=d.Size)await wire.Send(new("pullError",packet.Id),stop.Token);
   break;
  }

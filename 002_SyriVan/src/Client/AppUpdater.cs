@@ -1,4 +1,4 @@
-using System.IO; using System.Diagnostics; using System.Diagnostics.CodeAnalysis; using System.Security.Cryptography; using System.Text.Json; using System.Security.Authentication;
+using System.IO; using System.Net.Http; using System.Diagnostics; using System.Diagnostics.CodeAnalysis; using System.Security.Cryptography; using System.Text.Json; using System.Security.Authentication;
 namespace SyriVan.Client;
 // Portable payload data; the Windows-only apply/handoff path lives in **ProgramInstallation**.
 internal static class AppUpdater

@@ -30,7 +30,6 @@ internal static class Program
         }
         if (args.Contains("--check-ui"))
         {
-            Application.SetHighDpiMode(HighDpiMode.SystemAware);
             Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
             Environment.ExitCode = ClientUiChecks.Run();
             return;
@@ -56,7 +55,6 @@ internal static class Program
             return;
         }
         using var activation = new ActivationListener(opener);
-        Application.SetHighDpiMode(HighDpiMode.SystemAware);
         Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
         using var form = new MainForm(args.Contains("--tray"));
         // Activation requests are listened for only after the form is shown, so the callback never

@@ -86,7 +86,7 @@ internal sealed class ViewerSession : IDisposable
     private DeferredFiles? files;
     private ClipboardBridge? clipboard;
     private InputSender? input;
-    private TaskCompletionSource? stateAck;
+    private TaskCompletionSource<bool>? stateAck;
     private long stateNumber;
     private bool disposed, supportsImageQuality, supportsContinuation;
     private int imageQuality;
@@ -259,7 +259,7 @@ internal sealed class ViewerSession : IDisposable
                     {
                         // Only the acknowledgement for the latest sessionState completes the wait;
                         // replies to earlier states are dropped.
-                        if (p.Size == Interlocked.Read(ref stateNumber)) stateAck?.TrySetResult();
+                        if (p.Size == Interlocked.Read(ref stateNumber)) stateAck?.TrySetResult(true);
                     }
                     else if (p.Type == "frame") { direct.RelayFrameReceived(); if (View.SessionSelected) View.QueueFrame(p); }
                     else if (!await files.Handle(p).ConfigureAwait(false)) throw new IOException("Mensaje de sesión incompatible.");
@@ -469,7 +469,7 @@ public sealed class VirtualFiles : System.Runtime.InteropServices.ComTypes.IData
     /// The returned status says the canonical format is the same as the one given, with its target
     /// device cleared.
     /// </summary>
-    public int GetCanonicalFormatEtc(ref FORMATETC f, out FORMATETC canonical) { canonical = f; canonical.ptd = 0; return 0x00040130; }
+    public int GetCanonicalFormatEtc(ref FORMATETC f, out FORMATETC canonical) { canonical = f; canonical.ptd = default; return 0x00040130; }
     /// <summary>
     /// Data cannot be set. When ownership is handed over, the medium is released so it does not
     /// leak.
@@ -518,7 +518,7 @@ public sealed partial class DeferredReadStream : IStream
     /// <summary>
     /// The reported size is the size announced in the offer, even before any data has been fetched.
     /// </summary>
-    public void Stat(out STATSTG stat, int flags) => stat = new() { type = 2, cbSize = size, grfMode = 0 };
+    public void Stat(out System.Runtime.InteropServices.ComTypes.STATSTG stat, int flags) => stat = new() { type = 2, cbSize = size, grfMode = 0 };
     /// <summary>
     /// The copy shares the lazy path and prefetch callback but keeps its own position and file
     /// handle.

@@ -57,7 +57,7 @@ public sealed class RecentPane : UserControl
         // Widths are scaled by DPI from a 96-DPI base; the name column takes the rest but never
         // drops below 80 logical pixels.
         list.SizeChanged += (_, _) => { if (list.Columns.Count == 3) {
-            int dpi = DeviceDpi;
+            using var graphics = list.CreateGraphics(); int dpi = (int)graphics.DpiX;
             list.Columns[1].Width = 106 * dpi / 96; list.Columns[2].Width = 132 * dpi / 96;
             list.Columns[0].Width = Math.Max(80 * dpi / 96, list.ClientSize.Width - list.Columns[1].Width - list.Columns[2].Width - 8); } };
         var images = new ImageList { ImageSize = new(28, 28), ColorDepth = ColorDepth.Depth32Bit };

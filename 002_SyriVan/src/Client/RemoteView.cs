@@ -260,7 +260,7 @@ public sealed partial class RemoteView : Form
             byte[] input = packet.Data ?? throw new IOException("Imagen vacía.");
             int offset = 0;
             // Unwrap strips the envelope and writes the remote cursor id into CursorKind.
-            input = FrameEnvelope.Unwrap(input, ref CursorKind);
+            input = FrameEnvelope.Unwrap(input, out CursorKind);
             if (FrameTiles.IsTiles(input))
             {
                 var update = FrameTiles.Read(input);

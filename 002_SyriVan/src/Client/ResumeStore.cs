@@ -34,7 +34,7 @@ internal sealed class ResumeStore
             // Writing to a temporary file and then replacing keeps the previous state intact if
             // the write is interrupted.
             File.WriteAllBytes(file + ".tmp", IdentityStore.Protect(bytes, true));
-            File.Move(file + ".tmp", file, true);
+            SyriVan.Compatibility.Compat.ReplaceFile(file + ".tmp", file);
         }, File.Exists(file) ? IdentityStore.Protect(File.ReadAllBytes(file), false) : null);
     }
 
@@ -45,7 +45,7 @@ internal sealed class ResumeStore
         using var sha = SHA256.Create();
         // Only a hash of the credentials is stored; hashing them as a JSON array keeps the two
         // values distinct, so ("ab","c") and ("a","bc") differ.
-        string stamp = Convert.ToHexString(sha.ComputeHash(JsonSerializer.SerializeToUtf8Bytes(new[] { unattended, emergency })));
+        string stamp = SyriVan.Compatibility.Compat.ToHex(sha.ComputeHash(JsonSerializer.SerializeToUtf8Bytes(new[] { unattended, emergency })));
         lock (gate)
         {
             if (state.HostCredentialStamp == stamp) return;

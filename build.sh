@@ -1,0 +1,6 @@
+#!/usr/bin/env bash
+# Builds the Windows API stand-ins and every project; with "test" it also runs all tests.
+set -euo pipefail
+cd "$(dirname "$0")"
+export MONO_IOMAP=all
+if [ "${1:-}" = test ]; then dotnet test SyriVan.sln; else dotnet build SyriVan.sln; fi
