@@ -1,3 +1,3 @@
 namespace SyriVan.Client;
 // PLACEHOLDER: replaced by the host work.
-internal sealed class RemoteDesktopSession { }
+internal sealed partial class RemoteDesktopSession { }
