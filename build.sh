@@ -3,4 +3,8 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
-if [ "${1:-}" = test ]; then dotnet test SyriVan.sln; else dotnet build SyriVan.sln; fi
+if [ "${1:-}" = test ]; then
+  # Tests keep their per-user data (identity, preferences) out of the real profile.
+  export XDG_DATA_HOME="$(mktemp -d)"
+  dotnet test SyriVan.sln
+else dotnet build SyriVan.sln; fi
