@@ -85,8 +85,9 @@ public sealed class DeferredFiles:IDisposable
   if(downloads.TryRemove(packet.Id??"",out Download? d)){lock(d){d.File?.Dispose();d.File=null;d.Hash.Dispose();}d.Done.TrySetException(new IOException("El PC remoto no encontró ese archivo."));}
   break;
  }
- case "clipboardText":if(stop.IsCancellationRequested)return false;_=UiDelivery.Deliver(TextReceived,packet.Text??"").ContinueWith(t=>_=t.Exception,CancellationToken.None,TaskContinuationOptions.OnlyOnFaulted,TaskScheduler.Default);return false;
-}return false;}
+ case "clipboardText":if(stop.IsCancellationRequested)return false;_=UiDelivery.Deliver(TextReceived,packet.Text??"").ContinueWith(t=>_=t.Exception,CancellationToken.None,TaskContinuationOptions.OnlyOnFaulted,TaskScheduler.Default);return true;
+ default:return false;
+}return true;}
  /// <summary>
  /// The entry is refused when its write time or length differs from the time of the offer, or when
  /// it is now a link. The hash covers exactly the bytes sent. A failure after cancellation sends no
