@@ -8,8 +8,3 @@ internal sealed partial class RemoteDesktopSession : IDisposable
     public Task Maintenance(string reason) => Task.CompletedTask;
     public void Dispose() { }
 }
-internal sealed class UpdateCoordinator(IWin32Window owner, Func<UserPreferences> preferences, Func<string, Task> warnViewers, Action<string> status)
-{
-    public Task Check() => Task.CompletedTask;
-    public void EditManifestUrl() { }
-}
