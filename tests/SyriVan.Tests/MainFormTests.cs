@@ -1,43 +1,61 @@
 using System.Reflection;
 using SyriVan.Client;
 
+// Tests share static state (UiDelivery.Context, the per-user data folder), so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SyriVan.Tests;
 
-public class MainFormTests
+static class Ui
 {
-    static void OnUiThread(Action action)
+    static Control? loop;
+
+    /// <summary>
+    /// Runs the action on the one UI thread of the test process (Mono's Windows Forms is not happy
+    /// with a new UI thread per test), with its message loop running.
+    /// </summary>
+    internal static void OnUiThread(Action action)
     {
+        if (loop is null)
+        {
+            using var ready = new ManualResetEventSlim();
+            var thread = new Thread(() => { loop = new Control(); _ = loop.Handle; ready.Set(); Application.Run(); }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start(); ready.Wait();
+        }
         Exception? error = null;
-        var thread = new Thread(() => { try { action(); } catch (Exception ex) { error = ex; } });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start(); thread.Join();
+        loop!.Invoke(new Action(() => { try { action(); } catch (Exception ex) { error = ex; } }));
         if (error is not null) throw new Exception("UI thread failed", error);
     }
 
-    static object? Field(object target, string name, object? value = null)
+    internal static object? Field(object target, string name, object? value = null)
     {
         var field = target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!;
         if (value is not null) field.SetValue(target, value);
         return field.GetValue(target);
     }
 
-    static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+    internal static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+}
 
+public class MainFormTests
+{
     [Fact]
-    public void MainWindowShowsIdPasswordAndAvailability() => OnUiThread(() =>
+    public void MainWindowShowsIdPasswordAndAvailability() => Ui.OnUiThread(() =>
     {
         using var form = new MainForm(false);
         form.Show(); Application.DoEvents();
-        var texts = All(form).OfType<Label>().Select(x => x.Text).ToArray();
+        var texts = Ui.All(form).OfType<Label>().Select(x => x.Text).ToArray();
         Assert.Contains(ClientIdentity.Format(IdentityStore.Id), texts);
-        Assert.Contains((string)Field(form, "password")!, texts);
-        Field(form, "confirmed", true); Field(form, "available", true);
+        Assert.Contains((string)Ui.Field(form, "password")!, texts);
+        Ui.Field(form, "confirmed", true); Ui.Field(form, "available", true);
         typeof(MainForm).GetMethod("ShowIndicator", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, null);
-        var indicator = (Label)Field(form, "indicatorText")!;
+        var indicator = (Label)Ui.Field(form, "indicatorText")!;
         Assert.Equal(("En línea · listo para recibir conexiones", Color.ForestGreen), (indicator.Text, indicator.ForeColor));
-        Field(form, "exiting", true); form.Close();
+        Ui.Field(form, "exiting", true); form.Close();
+        UiDelivery.Context = null;
     });
 
     [Fact]
-    public void UiSelfCheckPasses() => OnUiThread(() => Assert.Equal(0, ClientUiChecks.Run()));
+    public void UiSelfCheckPasses() => Ui.OnUiThread(() => Assert.Equal(0, ClientUiChecks.Run()));
 }
