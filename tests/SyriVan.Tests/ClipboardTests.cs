@@ -10,12 +10,8 @@ using SyriVan.Client;
 
 namespace SyriVan.Tests;
 
-[CollectionDefinition(nameof(ClipboardTests), DisableParallelization = true)]
-public sealed class ClipboardCollection;
-
-// Both sides share this process's X clipboard and one UI thread, so each step enables only the
-// side that copies.
-[Collection(nameof(ClipboardTests))]
+// Both sides share this process's X clipboard and the tests' UI thread, so each step enables only
+// the side that copies.
 public sealed class ClipboardTests : IDisposable
 {
     sealed record Side(Wire Wire, DeferredFiles Files, ClipboardBridge Bridge, BlockingCollection<string> Texts)
@@ -26,22 +22,8 @@ public sealed class ClipboardTests : IDisposable
     readonly string temp = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "clip-" + Guid.NewGuid().ToString("N"))).FullName;
     readonly ConcurrentQueue<string> status = new();
     readonly List<Side> sides = [];
-    // One UI thread with a message loop for the whole class, as the bridges need.
-    static readonly Control window = StartUi();
 
-    static Control StartUi()
-    {
-        var ready = new TaskCompletionSource<Control>();
-        var ui = new Thread(() => { var control = new Control(); _ = control.Handle; ready.SetResult(control); Application.Run(); }) { IsBackground = true };
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
-        return ready.Task.Result;
-    }
-
-    public ClipboardTests() => Ui(Clipboard.Clear);
-
-    T Ui<T>(Func<T> action) => (T)window.Invoke(action);
-    void Ui(Action action) => window.Invoke(action);
+    public ClipboardTests() => Ui.OnUiThread(Clipboard.Clear);
 
     // Two sessions joined as ViewerSession joins them: a receive loop handing packets to files.Handle.
     (Side A, Side B) Pair()
@@ -56,14 +38,21 @@ public sealed class ClipboardTests : IDisposable
         {
             var wire = new Wire(socket.GetStream());
             var files = new DeferredFiles(wire, Path.Combine(temp, name), _ => { }, CancellationToken.None);
-            var side = new Side(wire, files, Ui(() => new ClipboardBridge(files, status.Enqueue)), new());
+            ClipboardBridge? bridge = null;
+            Ui.OnUiThread(() => bridge = new(files, status.Enqueue));
+            var side = new Side(wire, files, bridge!, new());
+            // A failed loop closes the wire, which fails pending fetches, as in ViewerSession.
             _ = Task.Run(async () =>
             {
-                for (Packet? p; (p = await wire.ReceiveSession()) != null;)
+                try
                 {
-                    if (!await files.Handle(p)) throw new IOException("Mensaje de sesión incompatible.");
-                    if (p.Type == "clipboardText") side.Texts.Add(p.Text!);
+                    for (Packet? p; (p = await wire.ReceiveSession()) != null;)
+                    {
+                        if (!await files.Handle(p)) throw new IOException("Mensaje de sesión incompatible.");
+                        if (p.Type == "clipboardText") side.Texts.Add(p.Text!);
+                    }
                 }
+                finally { wire.Dispose(); }
             });
             sides.Add(side);
             return side;
@@ -75,13 +64,13 @@ public sealed class ClipboardTests : IDisposable
     public void TextCopiedOnOneSideIsPastedOnTheOther()
     {
         var (a, b) = Pair();
-        Ui(() => { a.Bridge.Enabled = true; Clipboard.SetText("hola desde A"); });
+        Ui.OnUiThread(() => { a.Bridge.Enabled = true; Clipboard.SetText("hola desde A"); });
         Assert.Equal("hola desde A", b.Next());
-        Ui(() => { a.Bridge.Enabled = false; b.Bridge.Enabled = true; Clipboard.SetText("hola desde B"); });
+        Ui.OnUiThread(() => { a.Bridge.Enabled = false; b.Bridge.Enabled = true; Clipboard.SetText("hola desde B"); });
         Assert.Equal("hola desde B", a.Next());
         a.Files.SendText("recibido en B").Wait();
         Assert.Equal("recibido en B", b.Next());
-        Assert.Equal("recibido en B", Ui(() => Clipboard.GetText()));
+        Ui.OnUiThread(() => Assert.Equal("recibido en B", Clipboard.GetText()));
         // B remembers what it put there, so its enabled poll does not send it back.
         Thread.Sleep(1500);
         Assert.Empty(a.Texts);
@@ -99,14 +88,14 @@ public sealed class ClipboardTests : IDisposable
         var (a, b) = Pair();
         var offered = new TaskCompletionSource<FileOffer>();
         b.Files.OfferReceived += offer => offered.TrySetResult(offer);
-        Ui(() => { a.Bridge.Enabled = true; Clipboard.SetFileDropList(new StringCollection { folder }); });
+        Ui.OnUiThread(() => { a.Bridge.Enabled = true; Clipboard.SetFileDropList(new StringCollection { folder }); });
         Assert.True(offered.Task.Wait(10000));
         var offer = offered.Task.Result;
         var names = offer.Entries.Select(e => e.Name).ToList();
         Assert.Equal(["carpeta", "carpeta/datos.bin", "carpeta/nota.txt"], names.OrderBy(n => n));
         // B's bridge replaced the copied list with the offer's VirtualFiles. Mono's clipboard keeps
         // no COM data object, so the paste goes through a VirtualFiles built as the bridge builds it.
-        Assert.False(Ui(Clipboard.ContainsFileDropList));
+        Ui.OnUiThread(() => Assert.False(Clipboard.ContainsFileDropList()));
         var paste = new VirtualFiles(offer, b.Files);
         foreach (var name in new[] { "datos.bin", "nota.txt" })
         {
@@ -116,7 +105,9 @@ public sealed class ClipboardTests : IDisposable
         var seeking = Open(paste, names.IndexOf("carpeta/datos.bin"));
         seeking.Seek(-4, 2, IntPtr.Zero);
         Assert.Equal(data.Skip(data.Length - 4), Read(seeking, 8));
-        File.AppendAllText(Path.Combine(folder, "nota.txt"), ", cambiada");
+        // Same size, so only the sender's check of the write time can refuse it.
+        File.WriteAllText(Path.Combine(folder, "nota.txt"), "nota BREVE");
+        File.SetLastWriteTimeUtc(Path.Combine(folder, "nota.txt"), DateTime.UtcNow.AddMinutes(1));
         Assert.Throws<IOException>(() => Read(Open(new VirtualFiles(offer, b.Files), names.IndexOf("carpeta/nota.txt")), 1));
         Assert.Empty(status);
     }
@@ -141,7 +132,7 @@ public sealed class ClipboardTests : IDisposable
 
     public void Dispose()
     {
-        Ui(() => sides.ForEach(s => s.Bridge.Dispose()));
+        Ui.OnUiThread(() => sides.ForEach(s => s.Bridge.Dispose()));
         UiDelivery.Context = null;
         foreach (var side in sides) { side.Files.Dispose(); side.Wire.Dispose(); }
         try { Directory.Delete(temp, true); } catch (IOException) { }
