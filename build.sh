@@ -11,4 +11,8 @@ for f in stubs/win32/kernel32.c stubs/win32/[!k]*.c; do
 done
 export LD_LIBRARY_PATH="$PWD/$w${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 [ -f /etc/mono/config ] && sed 's|</configuration>|<dllmap dll="i:kernel32.dll" target="libkernel32.so"/></configuration>|' /etc/mono/config > "$w/mono.config" && export MONO_CONFIG="$PWD/$w/mono.config"
-if [ "${1:-}" = test ]; then dotnet test SyriVan.sln; else dotnet build SyriVan.sln; fi
+if [ "${1:-}" = test ]; then
+  # Tests keep their per-user data (identity, preferences) out of the real profile.
+  export XDG_DATA_HOME="$(mktemp -d)"
+  dotnet test SyriVan.sln
+else dotnet build SyriVan.sln; fi
