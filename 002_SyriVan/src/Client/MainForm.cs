@@ -239,7 +239,8 @@ public sealed class MainForm : Form
         ViewerSession? session = null;
         session = new(remote, name, Icon, text => SetStatus((session?.Page.Text ?? remote) + ": " + text), preferences.ImageQuality, preferences.OperatorName);
         session.View.UseLocalKeyboard = localKeyboard.Checked;
-        session.SetFocusWanted(ActiveForm == this);
+        // Mono's Windows Forms without a window manager reports no active form, only the focus in it.
+        session.SetFocusWanted(ActiveForm == this || ContainsFocus);
         sessions.Add(session);
         tabs.TabPages.Add(session.Page);
         tabs.SelectedTab = session.Page;

@@ -170,7 +170,7 @@ internal sealed partial class RemoteDesktopSession : IDisposable
         {
             while (!ct.IsCancellationRequested)
             {
-                // Keeps the viewer's read deadline alive while no frames go out.
+                // Keeps the viewer's read deadline on the relay alive while no frames go through it.
                 if (Compat.TickCount64 - sent > 1000) { await connection.Send(new("ping"), ct); sent = Compat.TickCount64; }
                 if (!selected) { await Task.Delay(50, ct); continue; }
                 var started = Stopwatch.GetTimestamp();
@@ -207,9 +207,9 @@ internal sealed partial class RemoteDesktopSession : IDisposable
                 spare = previous; previous = pixels;
                 var packet = new Packet("frame", guard.FrameTicket(), Data: FrameEnvelope.Wrap(image, RemoteCursor.Read()), Size: ++number);
                 var sending = Stopwatch.GetTimestamp();
-                if (!direct.IsDirectAvailable || !await direct.TrySend(packet, ct)) await connection.Send(packet, ct);
+                // Frames on the direct route leave the relay idle, so only a relay send counts for the ping.
+                if (!direct.IsDirectAvailable || !await direct.TrySend(packet, ct)) { await connection.Send(packet, ct); sent = Compat.TickCount64; }
                 var done = Stopwatch.GetTimestamp();
-                sent = Compat.TickCount64;
                 adaptive.Observe(packet.Data!.Length, (done - sending) * 1000.0 / Stopwatch.Frequency, (done - started) * 1000.0 / Stopwatch.Frequency, true, changed.Width > 0);
                 await Task.Delay(adaptive.IntervalMilliseconds, ct);
             }
