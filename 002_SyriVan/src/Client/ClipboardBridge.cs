@@ -38,7 +38,8 @@ internal sealed class ClipboardBridge : IDisposable
     private static string? Read(out string? text, out string[]? paths)
     {
         text = null; paths = null;
-        if (Clipboard.ContainsFileDropList()) { paths = [.. Clipboard.GetFileDropList().Cast<string>()]; return "F" + string.Join("\n", paths); }
+        // Mono reports a file list for text that another program copied, then reads it as null.
+        if (Clipboard.ContainsFileDropList() && Clipboard.GetFileDropList() is { Count: > 0 } list) { paths = [.. list.Cast<string>()]; return "F" + string.Join("\n", paths); }
         if (Clipboard.ContainsText() && Clipboard.GetText() is { Length: > 0 } found) { text = found; return "T" + text; }
         return null;
     }
