@@ -49,12 +49,6 @@ public class HostTests
         return grant;
     }
 
-    sealed class FormContext(Control control) : SynchronizationContext
-    {
-        public override void Post(SendOrPostCallback d, object? state) => control.BeginInvoke(new Action(() => { SetSynchronizationContext(this); d(state); }));
-        public override void Send(SendOrPostCallback d, object? state) => control.Invoke(d, state);
-    }
-
     [Fact]
     public async Task ViewerLogsInSeesTheScreenAndControlsIt()
     {
@@ -120,6 +114,9 @@ public class HostTests
             OnUi(() => typeof(Control).GetMethod("OnMouseDown", BindingFlags.Instance | BindingFlags.NonPublic)!
                 .Invoke(picture, [new MouseEventArgs(MouseButtons.Left, 1, picture.Width / 2, picture.Height / 2, 0)]));
             Until(() => File.ReadAllText(log).ToLowerInvariant().Contains("flags=0xc003"));
+            // Before an update the viewer is told why the session will end, so it waits to resume.
+            await host.Maintenance("update");
+            Until(() => viewer.InterruptionReason == "update");
             await On(viewer.EndByUser);
             Until(() => active.Count == 2 && !host.Active && !OnUi(() => Application.OpenForms.OfType<SessionNotice>().Any()));
             Assert.Equal(new[] { true, false }, active);
