@@ -129,13 +129,13 @@ public sealed class MainForm : Form
     {
         base.OnShown(e);
         // Started hidden in the notification area; the listener for later launches is running now.
-        if (tray) { Hide(); WindowState = FormWindowState.Normal; ShowInTaskbar = true; }
+        if (tray) Hide();
     }
 
     /// <summary>Called from the activation listener's thread when another launch asks for the window.</summary>
     public void RequestConnectionWindow() => Ui(() =>
     {
-        Show();
+        ShowInTaskbar = true; Show();
         if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
         Activate();
     });
