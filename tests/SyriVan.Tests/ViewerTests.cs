@@ -80,16 +80,8 @@ public class ViewerTests
     {
         var sent = new ConcurrentQueue<Packet>();
         RemoteView? view = null;
-        var ready = new ManualResetEventSlim();
-        var ui = new Thread(() =>
-        {
-            view = new RemoteView(SystemIcons.Application, sent.Enqueue) { ClientSize = new Size(160, 160) };
-            view.Shown += (_, _) => ready.Set();
-            Application.Run(view);
-        });
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
-        Assert.True(ready.Wait(20000));
+        // On the tests' one UI thread: Mono's Windows Forms posts to the first UI thread it saw.
+        SyriVan.Tests.Ui.OnUiThread(() => (view = new RemoteView(SystemIcons.Application, sent.Enqueue) { ClientSize = new Size(160, 160) }).Show());
         var picture = Field<PictureBox>(view!, "picture");
         T Ui<T>(Func<T> action) => (T)view!.Invoke(action);
         Color Pixel(int x, int y) => Ui(() => ((Bitmap)picture.Image).GetPixel(x, y));
@@ -148,7 +140,6 @@ public class ViewerTests
         finally
         {
             Ui(() => { view!.Close(); return 0; });
-            ui.Join(10000);
         }
     }
 }
