@@ -68,7 +68,6 @@ BOOL CloseServiceHandle(HANDLE handle) {
 
 /* No service handle can be opened, so every call that needs one gets an invalid handle. */
 static BOOL no_service(void) { errno = ERROR_INVALID_HANDLE; return 0; }
-BOOL QueryServiceStatus(HANDLE service, void *status) { (void)service; (void)status; return no_service(); }
 BOOL QueryServiceStatusEx(HANDLE service, int level, void *buffer, uint32_t size, uint32_t *needed) {
     (void)service; (void)level; (void)buffer; (void)size; (void)needed; return no_service();
 }
@@ -80,7 +79,6 @@ BOOL ChangeServiceConfigW(HANDLE service, uint32_t type, uint32_t start, uint32_
     (void)service; (void)type; (void)start; (void)error_control; (void)binary; (void)group; (void)tag; (void)dependencies;
     (void)account; (void)password; (void)display; return no_service();
 }
-BOOL ChangeServiceConfig2W(HANDLE service, uint32_t level, void *info) { (void)service; (void)level; (void)info; return no_service(); }
 BOOL StartServiceW(HANDLE service, uint32_t count, const WCHAR **args) { (void)service; (void)count; (void)args; return no_service(); }
 BOOL ControlService(HANDLE service, uint32_t control, void *status) { (void)service; (void)control; (void)status; return no_service(); }
 BOOL DeleteService(HANDLE service) { (void)service; return no_service(); }

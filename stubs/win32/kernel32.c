@@ -3,11 +3,8 @@
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <errno.h>
-#include <signal.h>
 #include <stdint.h>
-#include <stdio.h>
 #include <stdlib.h>
-#include <string.h>
 #include <sys/syscall.h>
 #include <unistd.h>
 
@@ -15,37 +12,16 @@ typedef uint16_t WCHAR;
 typedef int BOOL;
 typedef void *HANDLE;
 
-enum { ERROR_ACCESS_DENIED = 5, ERROR_INVALID_HANDLE = 6, ERROR_NOT_ENOUGH_MEMORY = 8, ERROR_INVALID_PARAMETER = 87,
+enum { ERROR_INVALID_HANDLE = 6, ERROR_NOT_ENOUGH_MEMORY = 8, ERROR_INVALID_PARAMETER = 87,
        ERROR_MOD_NOT_FOUND = 126, ERROR_NOT_LOCKED = 158 };
 
 uint32_t GetCurrentThreadId(void) { return (uint32_t)syscall(SYS_gettid); }
 
-/* This machine has one interactive session, the X display's, numbered 1 as the first user session. */
-uint32_t WTSGetActiveConsoleSessionId(void) { return 1; }
-BOOL ProcessIdToSessionId(uint32_t process, uint32_t *session) {
-    if (!session || process == 0) { errno = process ? ERROR_INVALID_PARAMETER : ERROR_ACCESS_DENIED; return 0; }
-    if (kill((pid_t)process, 0) != 0 && errno != EPERM) { errno = ERROR_INVALID_PARAMETER; return 0; }
-    *session = 1;
-    return 1;
-}
-
-/* A module is a loaded shared library: no name means the program itself, "user32.dll" means
-   libuser32.so as Mono names it. Only modules already loaded are found. */
+/* The program only asks for its own module (no name); no other module is known here. */
 HANDLE GetModuleHandleW(const WCHAR *name) {
     if (!name) return dlopen(NULL, RTLD_LAZY);
-    char file[300] = "lib";
-    size_t n = 3;
-    for (; *name && n < 255; name++) {
-        if (*name > 0x7F) { errno = ERROR_MOD_NOT_FOUND; return NULL; } /* shared library names here are ASCII */
-        char c = (char)*name;
-        file[n++] = c >= 'A' && c <= 'Z' ? (char)(c + 32) : c;
-    }
-    file[n] = 0;
-    if (n > 7 && !strcmp(file + n - 4, ".dll")) n -= 4;
-    strcpy(file + n, ".so");
-    HANDLE module = dlopen(file, RTLD_LAZY | RTLD_NOLOAD);
-    if (!module) errno = ERROR_MOD_NOT_FOUND;
-    return module;
+    errno = ERROR_MOD_NOT_FOUND;
+    return NULL;
 }
 
 /* Global memory, malloc-backed. A fixed block's handle is its address; a movable block's handle is

@@ -1,8 +1,6 @@
 /* Stand-in for the Windows API (user32.dll) on this machine, which has no Windows desktop; not part of
    the product. Mono maps DllImport("user32.dll") to libuser32.so. Each function answers as Windows does
    where the facility is absent: no windows, no hooks, no cursor, one fixed US keyboard layout. */
-#define _GNU_SOURCE
-#include <dlfcn.h>
 #include <errno.h>
 #include <fcntl.h>
 #include <pthread.h>
@@ -11,8 +9,6 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
-#include <sys/syscall.h>
-#include <time.h>
 #include <unistd.h>
 
 typedef uint16_t WCHAR;
@@ -21,18 +17,10 @@ typedef uintptr_t WPARAM;
 typedef intptr_t LPARAM, LRESULT;
 typedef void *HWND, *HANDLE;
 
-enum { ERROR_ACCESS_DENIED = 5, ERROR_INVALID_HANDLE = 6, ERROR_INVALID_PARAMETER = 87,
-       ERROR_INVALID_WINDOW_HANDLE = 1400, ERROR_INVALID_HOOK_HANDLE = 1404, ERROR_INVALID_THREAD_ID = 1444,
-       ERROR_INVALID_HOOK_FILTER = 1426, ERROR_INVALID_FILTER_PROC = 1427,
-       ERROR_RESOURCE_TYPE_NOT_FOUND = 1813, ERROR_RESOURCE_NAME_NOT_FOUND = 1814 };
-enum { WM_KEYDOWN = 0x100, WM_KEYUP = 0x101, WM_CHAR = 0x102, WM_SYSKEYDOWN = 0x104, WM_SYSKEYUP = 0x105,
-       WM_SYSCHAR = 0x106, WM_QUIT = 0x12, PM_REMOVE = 1 };
-enum { VK_SHIFT = 0x10, VK_CONTROL = 0x11, VK_MENU = 0x12, VK_CAPITAL = 0x14, VK_PACKET = 0xE7,
+enum { ERROR_ACCESS_DENIED = 5, ERROR_INVALID_PARAMETER = 87, ERROR_INVALID_WINDOW_HANDLE = 1400,
+       ERROR_INVALID_HOOK_HANDLE = 1404, ERROR_INVALID_THREAD_ID = 1444, ERROR_RESOURCE_NAME_NOT_FOUND = 1814 };
+enum { VK_SHIFT = 0x10, VK_CONTROL = 0x11, VK_MENU = 0x12, VK_CAPITAL = 0x14,
        VK_LSHIFT = 0xA0, VK_RSHIFT = 0xA1, VK_LCONTROL = 0xA2, VK_RCONTROL = 0xA3, VK_LMENU = 0xA4, VK_RMENU = 0xA5 };
-#define US_LAYOUT ((HANDLE)(uintptr_t)0x04090409)
-
-static uint32_t thread_id(void) { return (uint32_t)syscall(SYS_gettid); }
-static uint32_t tick(void) { struct timespec t; clock_gettime(CLOCK_MONOTONIC, &t); return (uint32_t)(t.tv_sec * 1000 + t.tv_nsec / 1000000); }
 
 /* ---- The US keyboard layout: virtual key, scan code (0xE0/0xE1 prefix in the high byte) and the
    characters with no modifier, with Shift and with Ctrl. Order matters for VkKeyScan, as in Windows'
@@ -83,8 +71,8 @@ static unsigned generic(unsigned vk) {
     return vk;
 }
 
-unsigned MapVirtualKeyExW(unsigned code, unsigned type, HANDLE layout) {
-    (void)layout; /* the US layout is the only one loaded; Windows uses the active one for others */
+/* The MAPVK_* translations of the US layout, the only one loaded. */
+unsigned MapVirtualKeyW(unsigned code, unsigned type) {
     const struct key *k;
     switch (type) {
     case 0: return (k = by_vk(code)) ? k->scan & 0xFF : 0;                 /* MAPVK_VK_TO_VSC */
@@ -97,13 +85,9 @@ unsigned MapVirtualKeyExW(unsigned code, unsigned type, HANDLE layout) {
     }
     return 0;
 }
-unsigned MapVirtualKeyExA(unsigned code, unsigned type, HANDLE layout) { return MapVirtualKeyExW(code, type, layout); }
-unsigned MapVirtualKeyW(unsigned code, unsigned type) { return MapVirtualKeyExW(code, type, US_LAYOUT); }
-unsigned MapVirtualKeyA(unsigned code, unsigned type) { return MapVirtualKeyExW(code, type, US_LAYOUT); }
 
 /* Low byte: virtual key; high byte: 1 Shift, 2 Ctrl; -1 when no key of the layout types the character. */
-short VkKeyScanExW(WCHAR ch, HANDLE layout) {
-    (void)layout;
+short VkKeyScanW(WCHAR ch) {
     for (size_t i = 0; i < KEY_COUNT; i++) {
         if (!keys[i].plain) continue;
         if (keys[i].plain == ch) return keys[i].vk;
@@ -112,18 +96,10 @@ short VkKeyScanExW(WCHAR ch, HANDLE layout) {
     }
     return -1;
 }
-short VkKeyScanExA(char ch, HANDLE layout) { return (unsigned char)ch < 0x80 ? VkKeyScanExW((unsigned char)ch, layout) : -1; }
-short VkKeyScanW(WCHAR ch) { return VkKeyScanExW(ch, US_LAYOUT); }
-short VkKeyScanA(char ch) { return VkKeyScanExA(ch, US_LAYOUT); }
 
-HANDLE GetKeyboardLayout(uint32_t thread) {
-    char path[32];
-    snprintf(path, sizeof path, "/proc/%u", thread);
-    return thread == 0 || access(path, F_OK) == 0 ? US_LAYOUT : NULL;
-}
-
-int ToUnicodeEx(unsigned vk, unsigned scan, const uint8_t *state, WCHAR *buffer, int size, unsigned flags, HANDLE layout) {
-    (void)flags; (void)layout; /* the US layout has no dead keys, so there is no state to keep or change */
+/* The US layout has no dead keys, so there is no state to keep or change. */
+int ToUnicode(unsigned vk, unsigned scan, const uint8_t *state, WCHAR *buffer, int size, unsigned flags) {
+    (void)flags;
     const struct key *k = by_vk(vk & 0xFF);
     if (!k || !state || (scan & 0x8000)) return 0; /* unknown key, or a key release */
     int shift = (state[VK_SHIFT] | state[VK_LSHIFT] | state[VK_RSHIFT]) & 0x80;
@@ -140,9 +116,6 @@ int ToUnicodeEx(unsigned vk, unsigned scan, const uint8_t *state, WCHAR *buffer,
     buffer[0] = c;
     if (size > 1) buffer[1] = 0;
     return 1;
-}
-int ToUnicode(unsigned vk, unsigned scan, const uint8_t *state, WCHAR *buffer, int size, unsigned flags) {
-    return ToUnicodeEx(vk, scan, state, buffer, size, flags, US_LAYOUT);
 }
 
 /* ---- Key state: there is no physical keyboard or mouse, so it changes only through SendInput. */
@@ -169,11 +142,7 @@ short GetKeyState(int vk) {
     pthread_mutex_lock(&state_lock); uint8_t s = key_state[vk]; pthread_mutex_unlock(&state_lock);
     return (short)((s & 0x80 ? 0x8000 : 0) | (s & 1));
 }
-short GetAsyncKeyState(int vk) {
-    if (vk < 0 || vk > 255) return 0;
-    pthread_mutex_lock(&state_lock); uint8_t s = key_state[vk]; pthread_mutex_unlock(&state_lock);
-    return (short)(s & 0x80 ? 0x8000 : 0);
-}
+short GetAsyncKeyState(int vk) { (void)vk; return 0; } /* asked only by the hook thread, which never runs here */
 
 /* ---- SendInput: no desktop receives input here, so each record is appended as a line to the file
    named by SYRIVAN_INPUT_LOG; without that file nothing receives it and the call inserts nothing. */
@@ -196,7 +165,7 @@ static void apply_mouse(uint32_t flags, uint32_t data) {
 }
 static void apply_key(uint16_t vk, uint16_t scan, uint32_t flags) {
     if (flags & 4) return; /* KEYEVENTF_UNICODE arrives as VK_PACKET and changes no key */
-    if (flags & 8) vk = (uint16_t)MapVirtualKeyExW(scan | (flags & 1 ? 0xE000u : 0), 3, US_LAYOUT);
+    if (flags & 8) vk = (uint16_t)MapVirtualKeyW(scan | (flags & 1 ? 0xE000u : 0), 3);
     else if (vk == VK_SHIFT) vk = scan == 0x36 ? VK_RSHIFT : VK_LSHIFT;
     else if (vk == VK_CONTROL || vk == VK_MENU) vk = (uint16_t)((vk == VK_CONTROL ? VK_LCONTROL : VK_LMENU) + (flags & 1));
     if (vk) press(vk, !(flags & 2));
@@ -231,80 +200,34 @@ unsigned SendInput(unsigned count, const INPUT *inputs, int size) {
     return done;
 }
 
-BOOL BlockInput(BOOL block) { (void)block; errno = ERROR_ACCESS_DENIED; return 0; }
-
-/* ---- Screen: the X display is the only screen; no display, no metrics (Windows returns 0 on failure). */
-static int screen_width, screen_height;
-static pthread_once_t screen_once = PTHREAD_ONCE_INIT;
-static void read_screen(void) {
-    void *x11 = dlopen("libX11.so.6", RTLD_LAZY | RTLD_LOCAL);
-    if (!x11) return;
-    void *(*open_display)(const char *) = (void *(*)(const char *))dlsym(x11, "XOpenDisplay");
-    int (*default_screen)(void *) = (int (*)(void *))dlsym(x11, "XDefaultScreen");
-    int (*width)(void *, int) = (int (*)(void *, int))dlsym(x11, "XDisplayWidth");
-    int (*height)(void *, int) = (int (*)(void *, int))dlsym(x11, "XDisplayHeight");
-    int (*close_display)(void *) = (int (*)(void *))dlsym(x11, "XCloseDisplay");
-    void *display = open_display && default_screen && width && height && close_display ? open_display(NULL) : NULL;
-    if (display) {
-        int screen = default_screen(display);
-        screen_width = width(display, screen); screen_height = height(display, screen);
-        close_display(display);
-    }
-}
-int GetSystemMetrics(int index) {
-    pthread_once(&screen_once, read_screen);
-    switch (index) {
-    case 0: case 78: return screen_width;           /* SM_CXSCREEN, SM_CXVIRTUALSCREEN */
-    case 1: case 79: return screen_height;          /* SM_CYSCREEN, SM_CYVIRTUALSCREEN */
-    case 80: return screen_width > 0;               /* SM_CMONITORS */
-    }
-    return 0; /* SM_XVIRTUALSCREEN, SM_YVIRTUALSCREEN are 0; the rest are absent here */
-}
-
-/* ---- Windows, desktops, cursor, hooks: none exist. */
+/* ---- Windows, cursor, hooks, message queues: none exist here. Low-level hooks are refused, so the
+   hook thread never gets to its message loop; those calls find nothing. */
 HWND GetForegroundWindow(void) { return NULL; }
 BOOL IsChild(HWND parent, HWND child) { (void)parent; (void)child; errno = ERROR_INVALID_WINDOW_HANDLE; return 0; }
 int GetClassNameW(HWND window, WCHAR *name, int size) { (void)window; if (name && size > 0) name[0] = 0; errno = ERROR_INVALID_WINDOW_HANDLE; return 0; }
-uint32_t GetWindowThreadProcessId(HWND window, uint32_t *process) { (void)window; if (process) *process = 0; errno = ERROR_INVALID_WINDOW_HANDLE; return 0; }
-HANDLE OpenInputDesktop(uint32_t flags, BOOL inherit, uint32_t access) { (void)flags; (void)inherit; (void)access; errno = ERROR_ACCESS_DENIED; return NULL; }
-BOOL CloseDesktop(HANDLE desktop) { (void)desktop; errno = ERROR_INVALID_HANDLE; return 0; }
-BOOL SetThreadDesktop(HANDLE desktop) { (void)desktop; errno = ERROR_INVALID_HANDLE; return 0; }
 
 BOOL AllowSetForegroundWindow(int process) {
     if (process == -1 || (process > 0 && (kill(process, 0) == 0 || errno == EPERM))) return 1; /* ASFW_ANY or a live process */
     errno = ERROR_INVALID_PARAMETER; return 0;
 }
 
-typedef struct { uint32_t size, flags; HANDLE cursor; int32_t x, y; } CURSORINFO;
-BOOL GetCursorInfo(CURSORINFO *info) {
-    errno = info && info->size == sizeof *info ? ERROR_ACCESS_DENIED : ERROR_INVALID_PARAMETER; /* no input desktop */
-    return 0;
-}
-
-/* The system cursors are shared handles: the same id always gives the same handle. */
-static const uint16_t cursor_ids[] = {32512,32513,32514,32515,32516,32640,32641,32642,32643,32644,32645,32646,32648,32649,32650,32651,32671,32672};
-static char cursors[sizeof cursor_ids / sizeof *cursor_ids];
-HANDLE LoadCursorW(HANDLE instance, const WCHAR *name) {
-    if (!instance && (uintptr_t)name < 0x10000)
-        for (size_t i = 0; i < sizeof cursor_ids / sizeof *cursor_ids; i++)
-            if (cursor_ids[i] == (uintptr_t)name) return &cursors[i];
-    errno = instance ? ERROR_RESOURCE_TYPE_NOT_FOUND : ERROR_RESOURCE_NAME_NOT_FOUND; /* no module has cursor resources */
-    return NULL;
-}
-
-typedef struct { uint32_t size, flags; HWND active, focus, capture, menu, move, caret; int32_t left, top, right, bottom; } GUITHREADINFO;
+BOOL GetCursorInfo(void *info) { (void)info; errno = ERROR_ACCESS_DENIED; return 0; } /* no input desktop */
+HANDLE LoadCursorW(HANDLE instance, const WCHAR *name) { (void)instance; (void)name; errno = ERROR_RESOURCE_NAME_NOT_FOUND; return NULL; }
 
 typedef LRESULT (*HOOKPROC)(int, WPARAM, LPARAM);
-static void make_queue(void);
-HANDLE SetWindowsHookExW(int type, HOOKPROC proc, HANDLE module, uint32_t thread) {
-    (void)module; (void)thread;
-    make_queue();
-    errno = type < -1 || type > 14 ? ERROR_INVALID_HOOK_FILTER : !proc ? ERROR_INVALID_FILTER_PROC : ERROR_ACCESS_DENIED;
-    return NULL;
+HANDLE SetWindowsHookExA(int type, HOOKPROC proc, HANDLE module, uint32_t thread) {
+    (void)type; (void)proc; (void)module; (void)thread; errno = ERROR_ACCESS_DENIED; return NULL;
 }
-HANDLE SetWindowsHookExA(int type, HOOKPROC proc, HANDLE module, uint32_t thread) { return SetWindowsHookExW(type, proc, module, thread); }
 BOOL UnhookWindowsHookEx(HANDLE hook) { (void)hook; errno = ERROR_INVALID_HOOK_HANDLE; return 0; }
 LRESULT CallNextHookEx(HANDLE hook, int code, WPARAM w, LPARAM l) { (void)hook; (void)code; (void)w; (void)l; return 0; }
+
+typedef struct MSG MSG;
+BOOL PostThreadMessageA(uint32_t thread, uint32_t message, WPARAM w, LPARAM l) { (void)thread; (void)message; (void)w; (void)l; errno = ERROR_INVALID_THREAD_ID; return 0; }
+BOOL PeekMessageA(MSG *msg, HWND window, uint32_t min, uint32_t max, uint32_t remove) { (void)msg; (void)window; (void)min; (void)max; (void)remove; return 0; }
+int GetMessageA(MSG *msg, HWND window, uint32_t min, uint32_t max) { (void)msg; (void)window; (void)min; (void)max; errno = ERROR_INVALID_PARAMETER; return -1; }
+BOOL TranslateMessage(const MSG *msg) { (void)msg; return 0; }
+LRESULT DispatchMessageA(const MSG *msg) { (void)msg; return 0; }
+BOOL GetGUIThreadInfo(uint32_t thread, void *info) { (void)thread; (void)info; errno = ERROR_INVALID_PARAMETER; return 0; } /* no foreground thread */
 
 /* ---- Clipboard formats: registered names are atoms, compared without case, from 0xC000 up. */
 static WCHAR **formats;
@@ -332,131 +255,4 @@ unsigned RegisterClipboardFormatW(const WCHAR *name) {
     pthread_mutex_unlock(&format_lock);
     if (!id) errno = 8; /* ERROR_NOT_ENOUGH_MEMORY */
     return id;
-}
-
-/* ---- Thread message queues. A thread gets one with its first message call, as on Windows, and loses
-   it when it ends. No windows exist, so only thread messages (window 0) are posted and retrieved. */
-typedef struct { HWND window; uint32_t message; WPARAM w; LPARAM l; uint32_t time; int32_t x, y; uint32_t reserved; } MSG;
-struct queue { uint32_t thread; MSG *items; size_t count, room; pthread_cond_t ready; struct queue *next; };
-static struct queue *queues;
-static pthread_mutex_t queue_lock = PTHREAD_MUTEX_INITIALIZER;
-static pthread_key_t queue_key;
-static pthread_once_t queue_once = PTHREAD_ONCE_INIT;
-
-static void drop_queue(void *value) {
-    struct queue *q = value, **p;
-    pthread_mutex_lock(&queue_lock);
-    for (p = &queues; *p; p = &(*p)->next) if (*p == q) { *p = q->next; break; }
-    pthread_mutex_unlock(&queue_lock);
-    pthread_cond_destroy(&q->ready); free(q->items); free(q);
-}
-static void init_queues(void) { pthread_key_create(&queue_key, drop_queue); }
-static struct queue *find_queue(uint32_t thread) {
-    for (struct queue *q = queues; q; q = q->next) if (q->thread == thread) return q;
-    return NULL;
-}
-static void make_queue(void) {
-    pthread_once(&queue_once, init_queues);
-    if (pthread_getspecific(queue_key)) return;
-    struct queue *q = calloc(1, sizeof *q);
-    if (!q) return;
-    q->thread = thread_id();
-    pthread_cond_init(&q->ready, NULL);
-    pthread_mutex_lock(&queue_lock); q->next = queues; queues = q; pthread_mutex_unlock(&queue_lock);
-    pthread_setspecific(queue_key, q);
-}
-static int push(struct queue *q, HWND window, uint32_t message, WPARAM w, LPARAM l) {
-    if (q->count == q->room) {
-        size_t room = q->room ? q->room * 2 : 16;
-        MSG *grown = realloc(q->items, room * sizeof *grown);
-        if (!grown) return 0;
-        q->items = grown; q->room = room;
-    }
-    q->items[q->count++] = (MSG){ window, message, w, l, tick(), 0, 0, 0 };
-    pthread_cond_broadcast(&q->ready);
-    return 1;
-}
-/* Index of the first message in the range (0, 0 = all; WM_QUIT always matches), or -1. */
-static long match(struct queue *q, uint32_t min, uint32_t max) {
-    for (size_t i = 0; i < q->count; i++) {
-        uint32_t m = q->items[i].message;
-        if ((!min && !max) || m == WM_QUIT || (m >= min && m <= max)) return (long)i;
-    }
-    return -1;
-}
-static void take(struct queue *q, long i, MSG *out) {
-    *out = q->items[i];
-    memmove(&q->items[i], &q->items[i + 1], (q->count - (size_t)i - 1) * sizeof *q->items);
-    q->count--;
-}
-static int no_window(HWND window) { return window && window != (HWND)(intptr_t)-1; }
-
-BOOL PostThreadMessageW(uint32_t thread, uint32_t message, WPARAM w, LPARAM l) {
-    pthread_mutex_lock(&queue_lock);
-    struct queue *q = find_queue(thread);
-    int ok = q && push(q, NULL, message, w, l);
-    pthread_mutex_unlock(&queue_lock);
-    if (!ok) errno = q ? 8 : ERROR_INVALID_THREAD_ID;
-    return ok;
-}
-BOOL PostThreadMessageA(uint32_t thread, uint32_t message, WPARAM w, LPARAM l) { return PostThreadMessageW(thread, message, w, l); }
-
-BOOL PeekMessageW(MSG *msg, HWND window, uint32_t min, uint32_t max, uint32_t remove) {
-    make_queue();
-    if (no_window(window)) { errno = ERROR_INVALID_WINDOW_HANDLE; return 0; }
-    struct queue *q = pthread_getspecific(queue_key);
-    if (!q) return 0;
-    pthread_mutex_lock(&queue_lock);
-    long i = match(q, min, max);
-    if (i >= 0) { if (remove & PM_REMOVE) take(q, i, msg); else *msg = q->items[i]; }
-    pthread_mutex_unlock(&queue_lock);
-    return i >= 0;
-}
-BOOL PeekMessageA(MSG *msg, HWND window, uint32_t min, uint32_t max, uint32_t remove) { return PeekMessageW(msg, window, min, max, remove); }
-
-int GetMessageW(MSG *msg, HWND window, uint32_t min, uint32_t max) {
-    make_queue();
-    struct queue *q = pthread_getspecific(queue_key);
-    if (no_window(window) || !q || !msg) { errno = no_window(window) ? ERROR_INVALID_WINDOW_HANDLE : ERROR_INVALID_PARAMETER; return -1; }
-    pthread_mutex_lock(&queue_lock);
-    long i;
-    while ((i = match(q, min, max)) < 0) pthread_cond_wait(&q->ready, &queue_lock);
-    take(q, i, msg);
-    pthread_mutex_unlock(&queue_lock);
-    return msg->message != WM_QUIT;
-}
-int GetMessageA(MSG *msg, HWND window, uint32_t min, uint32_t max) { return GetMessageW(msg, window, min, max); }
-
-/* Key-down messages that type a character post WM_CHAR/WM_SYSCHAR to the thread, as Windows does. */
-BOOL TranslateMessage(const MSG *msg) {
-    if (!msg) return 0;
-    uint32_t m = msg->message;
-    if (m != WM_KEYDOWN && m != WM_SYSKEYDOWN) return m == WM_KEYUP || m == WM_SYSKEYUP;
-    uint8_t state[256];
-    WCHAR c[2];
-    GetKeyboardState(state);
-    if (ToUnicode((unsigned)msg->w, (unsigned)(msg->l >> 16) & 0x1FF, state, c, 2, 0) == 1) {
-        make_queue();
-        struct queue *q = pthread_getspecific(queue_key);
-        pthread_mutex_lock(&queue_lock);
-        if (q) push(q, msg->window, m == WM_KEYDOWN ? WM_CHAR : WM_SYSCHAR, c[0], msg->l);
-        pthread_mutex_unlock(&queue_lock);
-    }
-    return 1;
-}
-
-/* Thread messages have no window procedure to go to. */
-LRESULT DispatchMessageW(const MSG *msg) { if (msg && msg->window) errno = ERROR_INVALID_WINDOW_HANDLE; return 0; }
-LRESULT DispatchMessageA(const MSG *msg) { return DispatchMessageW(msg); }
-
-/* A thread that has a message queue has GUI state, but no window of it is active, focused or captured. */
-BOOL GetGUIThreadInfo(uint32_t thread, GUITHREADINFO *info) {
-    if (!info || info->size != sizeof *info) { errno = ERROR_INVALID_PARAMETER; return 0; }
-    pthread_mutex_lock(&queue_lock);
-    int known = thread && find_queue(thread);
-    pthread_mutex_unlock(&queue_lock);
-    if (!known) { errno = ERROR_INVALID_PARAMETER; return 0; } /* thread 0 means the foreground one: there is none */
-    memset(info, 0, sizeof *info);
-    info->size = sizeof *info;
-    return 1;
 }

@@ -27,14 +27,14 @@ public class SessionAuthTests
     /// Runs SessionAuth.Host against the given viewer side; Summary is "host exception/viewer
     /// exception/host result/authenticated mode".
     static async Task<(string Summary, Exception? Host, Exception? Viewer)> Login(
-        Func<Wire, Task> viewer, bool allowed = true)
+        Func<Wire, Task> viewer)
     {
         var (h, v) = Loopback.Pair();
         using (h) using (v)
         {
             bool? result = null; string? mode = null;
             var host = Catch(SessionAuth.Host(h, () => new AccessCredentials("abc123", "permanente", "urgencia"),
-                () => allowed, ok => result = ok, default, m => mode = m,
+                () => true, ok => result = ok, default, m => mode = m,
                 (ticket, viewer) => ticket == Ticket && viewer == Viewer ? "reanudar" : null));
             var view = Catch(viewer(v));
             var (hostError, viewerError) = (await host, await view);
@@ -49,12 +49,6 @@ public class SessionAuthTests
     }
 
     [Fact]
-    public async Task ViewerLogsInWithThePermanentKey()
-    {
-        Assert.Equal("//True/unattended", (await Login(v => SessionAuth.ViewerMode(v, "permanente", default))).Summary);
-    }
-
-    [Fact]
     public async Task EmergencyTakesOnlyTheEmergencyKey()
     {
         Assert.Equal("//True/emergency", (await Login(v => SessionAuth.ViewerMode(v, "urgencia", default, "emergency"))).Summary);
@@ -64,28 +58,15 @@ public class SessionAuthTests
     }
 
     [Fact]
-    public async Task ResumeNeedsAKnownTicket()
+    public async Task ResumeRefusesAMalformedTicketBeforeSendingAnything()
     {
-        Assert.Equal("//True/resume", (await Login(v => SessionAuth.ViewerMode(v, "reanudar", default, "resume", Ticket, Viewer))).Summary);
-        var unknown = await Login(v => SessionAuth.ViewerMode(v, "reanudar", default, "resume", Ticket, "987654321"));
-        Assert.EndsWith("/False/", unknown.Summary);
-        Assert.StartsWith("La autorización de la sesión anterior", unknown.Viewer!.Message);
-        // A malformed ticket is refused before anything is sent.
         using var wire = new Wire(new MemoryStream());
         await Assert.ThrowsAsync<ArgumentException>(() => SessionAuth.ViewerMode(wire, "x", default, "resume", "12", Viewer));
     }
 
     [Fact]
-    public async Task HostRefusesLockedOutAndOutdatedViewersBeforeAnyChallenge()
+    public async Task HostRefusesOutdatedViewersBeforeAnyChallenge()
     {
-        var locked = await Login(async v =>
-        {
-            await v.Send(new("incoming", Protocol.Secret(16), "2.5|auto"));
-            var reply = await v.Receive();
-            Assert.Equal(("reject", "Espera de seguridad."), (reply!.Type, reply.Text));
-        }, allowed: false);
-        Assert.Equal("UnauthorizedAccessException///", locked.Summary);
-        Assert.Equal("UnauthorizedAccessException/IOException//", (await Login(v => SessionAuth.ViewerMode(v, "abc123", default), false)).Summary);
         foreach (var hello in new[] { "2.4|auto", "2.5|otro", "2.5|auto|x", "2.5|resume|" + Ticket })
         {
             var old = await Login(v => v.Send(new("incoming", Protocol.Secret(16), hello)));

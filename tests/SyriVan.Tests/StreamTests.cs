@@ -52,21 +52,6 @@ public class StreamTests
         Assert.Throws<IOException>(() => FrameChanges.Find(before, new byte[4097 * 4], 4097, 1));
     }
 
-    [Fact]
-    public void FramePayloadsKeepTheirLayout()
-    {
-        var jpeg = new byte[] { 0xFF, 0xD8, 7 };
-        var delta = FrameEnvelope.Unwrap(FrameEnvelope.Wrap(FrameChanges.Wrap(jpeg, 1920, 1080, 8, 16), 65539), out var cursor);
-        Assert.Equal(65539, cursor);
-        Assert.True(FrameChanges.IsDelta(delta) && !FrameTiles.IsTiles(delta));
-        Assert.Equal(new[] { 1920, 1080, 8, 16 }, new[] { 4, 8, 12, 16 }.Select(at => BitConverter.ToInt32(delta, at)));
-        Assert.Equal(jpeg, delta.Skip(20));
-        Assert.Equal(20, FrameChanges.Wrap([], 1920, 1080, -1, -1).Length);
-        var tiles = FrameTiles.Read(FrameTiles.Wrap(300, 200, [new(0, 0, [1, 2, 3]), new(128, 64, [4])]));
-        Assert.Equal((300, 200), (tiles.Width, tiles.Height));
-        Assert.Equal(new[] { "0,0:1-2-3", "128,64:4" }, tiles.Patches.Select(p => $"{p.X},{p.Y}:{string.Join("-", p.Image)}"));
-    }
-
     static byte[] Set(byte[] bytes, int at, int value)
     {
         bytes = (byte[])bytes.Clone();

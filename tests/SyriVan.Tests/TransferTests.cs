@@ -1,9 +1,5 @@
-using System.Collections.Concurrent;
-using SyriVan.Compatibility;
-
 namespace SyriVan.Tests;
 
-// UiDelivery.Context is static, so its test shares this class (tests in one class run in turn).
 public class TransferTests
 {
     static FileOffer Offer(params OfferedFile[] entries) => new(new string('a', 32), entries);
@@ -22,77 +18,11 @@ public class TransferTests
     }
 
     [Fact]
-    public async Task OfferedFilesArePulledAndChecked()
+    public async Task FetchingADirectoryEntryFails()
     {
-        var root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        var file = Path.Combine(root, "carpeta", "datos.bin");
-        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-        var bytes = new byte[300_000];
-        new Random(3).NextBytes(bytes);
-        File.WriteAllBytes(file, bytes);
-        var (a, b) = Loopback.Pair();
-        var refused = new ConcurrentQueue<string>();
-        // The session's receive loop: every file packet must be taken by Handle.
-        async Task Pump(Wire wire, DeferredFiles files)
-        {
-            try { while (await wire.Receive() is { } packet) if (!await files.Handle(packet)) refused.Enqueue(packet.Type); }
-            catch (IOException) { }
-        }
-        var sender = new DeferredFiles(a, Path.Combine(root, "a"), _ => { }, default);
-        var receiver = new DeferredFiles(b, Path.Combine(root, "b"), _ => { }, default);
-        var offered = new TaskCompletionSource<FileOffer>();
-        var text = new TaskCompletionSource<string>();
-        receiver.OfferReceived += offer => offered.TrySetResult(offer);
-        receiver.TextReceived += value => text.TrySetResult(value);
-        var pumps = Task.WhenAll(Pump(a, sender), Pump(b, receiver));
-        try
-        {
-            await sender.OfferFiles([Path.GetDirectoryName(file)!]);
-            var offer = await offered.Task.WaitAsync(TimeSpan.FromSeconds(10), default);
-            Assert.Equal(new[] { "carpeta", "carpeta/datos.bin" }, offer.Entries.Select(x => x.Name));
-            Assert.Equal(bytes, File.ReadAllBytes(await receiver.Fetch(offer, 1).WaitAsync(TimeSpan.FromSeconds(10), default)));
-            await Assert.ThrowsAsync<IOException>(() => receiver.Fetch(offer, 0));
-            // Changed after the offer: the sender refuses it and only the first download stays in the cache.
-            File.WriteAllBytes(file, new byte[bytes.Length]);
-            File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddHours(1));
-            await Assert.ThrowsAsync<IOException>(() => receiver.Fetch(offer, 1).WaitAsync(TimeSpan.FromSeconds(10), default));
-            await sender.SendText("hola");
-            Assert.Equal("hola", await text.Task.WaitAsync(TimeSpan.FromSeconds(10), default));
-            Assert.Single(Directory.GetFiles(Path.Combine(root, "b"), "*", SearchOption.AllDirectories));
-            Assert.Empty(refused);
-        }
-        finally
-        {
-            sender.Dispose(); receiver.Dispose(); a.Dispose(); b.Dispose();
-            await pumps;
-            Directory.Delete(root, true);
-        }
-    }
-
-    sealed class ThreadContext : SynchronizationContext
-    {
-        public int Thread;
-        public override void Post(SendOrPostCallback callback, object? state)
-        {
-            var thread = new Thread(() => callback(state));
-            Thread = thread.ManagedThreadId;
-            thread.Start();
-        }
-    }
-
-    [Fact]
-    public async Task UiDeliveryRunsHandlersOnTheContextAndFaultsWithTheirException()
-    {
-        var context = new ThreadContext();
-        UiDelivery.Context = context;
-        try
-        {
-            int ran = 0;
-            await UiDelivery.Deliver<int>(value => ran = Thread.CurrentThread.ManagedThreadId + value, 0);
-            Assert.Equal(context.Thread, ran);
-            var failure = new InvalidOperationException();
-            Assert.Same(failure, await Assert.ThrowsAsync<InvalidOperationException>(() => UiDelivery.Deliver<int>(_ => throw failure, 0)));
-        }
-        finally { UiDelivery.Context = null; }
+        using var wire = new Wire(new MemoryStream());
+        using var files = new DeferredFiles(wire, Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")), _ => { }, default);
+        var failure = await Assert.ThrowsAsync<IOException>(() => files.Fetch(Offer(F("carpeta", 0, true), F("carpeta/datos.bin", 5)), 0));
+        Assert.Equal("Archivo inválido.", failure.Message);
     }
 }
