@@ -53,7 +53,6 @@ public class MainFormTests
         var indicator = (Label)Ui.Field(form, "indicatorText")!;
         Assert.Equal(("En línea · listo para recibir conexiones", Color.ForestGreen), (indicator.Text, indicator.ForeColor));
         Ui.Field(form, "exiting", true); form.Close();
-        UiDelivery.Context = null;
     });
 
     [Fact]

@@ -114,7 +114,6 @@ public sealed class MainForm : Form
     {
         base.OnHandleCreated(e);
         if (profile is null || host is not null) return;
-        UiDelivery.Context = SynchronizationContext.Current;
         var scope = ResumeGrant.ProfileScope(profile);
         resume.Recover(id, scope, DateTime.UtcNow);
         host = new(profile, id, () => new AccessCredentials(password, preferences.UnattendedPassword, preferences.EmergencyPassword), resume,

@@ -11,7 +11,7 @@ internal static class ExecutableInstaller
     {
         using var stream = File.OpenRead(path);
         using var sha = SHA256.Create();
-        return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "");
+        return Compat.ToHex(sha.ComputeHash(stream));
     }
 
     internal static void Copy(string source, string target) => CopyPackage([new(source, target)]);
