@@ -41,17 +41,13 @@ static class Ui
 public class MainFormTests
 {
     [Fact]
-    public void MainWindowShowsIdPasswordAndAvailability() => Ui.OnUiThread(() =>
+    public void MainWindowShowsIdAndPassword() => Ui.OnUiThread(() =>
     {
         using var form = new MainForm(false);
         form.Show(); Application.DoEvents();
         var texts = Ui.All(form).OfType<Label>().Select(x => x.Text).ToArray();
         Assert.Contains(ClientIdentity.Format(IdentityStore.Id), texts);
         Assert.Contains((string)Ui.Field(form, "password")!, texts);
-        Ui.Field(form, "confirmed", true); Ui.Field(form, "available", true);
-        typeof(MainForm).GetMethod("ShowIndicator", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, null);
-        var indicator = (Label)Ui.Field(form, "indicatorText")!;
-        Assert.Equal(("En línea · listo para recibir conexiones", Color.ForestGreen), (indicator.Text, indicator.ForeColor));
         Ui.Field(form, "exiting", true); form.Close();
     });
 

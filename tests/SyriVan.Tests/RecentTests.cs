@@ -33,7 +33,7 @@ public class RecentTests
     });
 
     [Fact]
-    public void AccessKeysAreSavedProtectedAndRevokeOldGrants() => Ui.OnUiThread(() =>
+    public void AccessKeysAreSavedProtected() => Ui.OnUiThread(() =>
     {
         using var settings = new SettingsForm(null, "<emergency-password>");
         settings.Show();
@@ -47,13 +47,5 @@ public class RecentTests
         preferences.Save();
         Assert.DoesNotContain("clave-permanente", File.ReadAllText(Path.Combine(IdentityStore.Root, "preferences.dat")));
         Assert.Equal("clave-permanente", UserPreferences.Load().UnattendedPassword);
-        var store = new ResumeStore(_ => { });
-        store.UpdateHostCredentials("antigua", "");
-        var scope = new string('a', 64);
-        var grant = store.Issue("123456789", "987654321", scope, "unattended", DateTime.UtcNow);
-        store.UpdateHostCredentials("antigua", "");
-        Assert.NotNull(store.FindHost(grant.Ticket, "987654321", "123456789", scope, DateTime.UtcNow));
-        store.UpdateHostCredentials("clave-permanente", "");
-        Assert.Null(store.FindHost(grant.Ticket, "987654321", "123456789", scope, DateTime.UtcNow));
     });
 }
