@@ -24,9 +24,9 @@ public sealed record FileOffer(string Id, OfferedFile[] Entries)
                 if (part.Length == 0 || part is "." or ".." || part.EndsWith('.') || part.EndsWith(' ') || part.Any(c => c < 32 || "\\:*?\"<>|".Contains(c)) || reserved is "CON" or "PRN" or "AUX" or "NUL" || Regex.IsMatch(reserved, "^(COM|LPT)[0-9]$")) throw new IOException("Ruta no permitida.");
             }
             if (entry.Size < 0 || (entry.Directory && entry.Size != 0)) throw new IOException("Tamaño inválido.");
-            // Checked addition throws OverflowException instead of wrapping when sizes sum past
-            // long.MaxValue.
-            total = checked(total + entry.Size);
+            // Sizes that sum past long.MaxValue are refused like any other invalid size.
+            if (entry.Size > long.MaxValue - total) throw new IOException("Tamaño inválido.");
+            total += entry.Size;
         }
         foreach (var entry in Entries)
         {

@@ -79,5 +79,6 @@ public sealed class InputSender : IDisposable
         if (Interlocked.Exchange(ref closed, 1) != 0) return;
         stop.Cancel();
         queue.Writer.TryComplete();
+        stop.Dispose();
     }
 }

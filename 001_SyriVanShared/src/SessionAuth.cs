@@ -51,7 +51,7 @@ public static class SessionAuth
         var candidates = new List<(string Mode, string Secret)>();
         // "auto" tries both random and unattended; with the two-argument Host overload both hold
         // the same password.
-        if (fields[1] is "auto" or "random") candidates.Add(("random", credential.Random));
+        if (fields[1] is "auto" or "random" && !string.IsNullOrEmpty(credential.Random)) candidates.Add(("random", credential.Random));
         if (fields[1] is "auto" or "unattended" && !string.IsNullOrEmpty(credential.Unattended))
             candidates.Add(("unattended", credential.Unattended));
         if (fields[1] == "emergency" && !string.IsNullOrEmpty(credential.Emergency))

@@ -27,13 +27,13 @@ public class SessionAuthTests
     /// Runs SessionAuth.Host against the given viewer side; Summary is "host exception/viewer
     /// exception/host result/authenticated mode".
     static async Task<(string Summary, Exception? Host, Exception? Viewer)> Login(
-        Func<Wire, Task> viewer)
+        Func<Wire, Task> viewer, AccessCredentials? credentials = null)
     {
         var (h, v) = Loopback.Pair();
         using (h) using (v)
         {
             bool? result = null; string? mode = null;
-            var host = Catch(SessionAuth.Host(h, () => new AccessCredentials("abc123", "permanente", "urgencia"),
+            var host = Catch(SessionAuth.Host(h, () => credentials ?? new AccessCredentials("abc123", "permanente", "urgencia"),
                 () => true, ok => result = ok, default, m => mode = m,
                 (ticket, viewer) => ticket == Ticket && viewer == Viewer ? "reanudar" : null));
             var view = Catch(viewer(v));
@@ -55,6 +55,13 @@ public class SessionAuthTests
         var wrong = await Login(v => SessionAuth.ViewerMode(v, "abc123", default, "emergency"));
         Assert.Equal("UnauthorizedAccessException/UnauthorizedAccessException/False/", wrong.Summary);
         Assert.Equal("Clave incorrecta o tipo de acceso deshabilitado.", wrong.Viewer!.Message);
+    }
+
+    [Fact]
+    public async Task DisabledRandomAccessRefusesAnEmptyPassword()
+    {
+        var empty = await Login(v => SessionAuth.ViewerMode(v, "", default, "random"), new("", "permanente"));
+        Assert.Equal("UnauthorizedAccessException/UnauthorizedAccessException/False/", empty.Summary);
     }
 
     [Fact]

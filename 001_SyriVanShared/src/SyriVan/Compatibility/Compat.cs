@@ -150,10 +150,19 @@ public static class CompatibilityExtensions
         var state = udpReads.GetOrCreateValue(udp);
         Task<UdpReceiveResult> pending;
         // Reuses a receive that is still pending so that only one read ever runs on the socket; a
-        // cancelled caller leaves it for the next caller to pick up.
-        lock (state) pending = state.Pending ?? (state.Pending = udp.ReceiveAsync());
-        try { return await pending.WaitAsync(ct).ConfigureAwait(false); }
-        finally { lock (state) if (pending.IsCompleted && ReferenceEquals(state.Pending, pending)) state.Pending = null; }
+        // cancelled caller leaves it for the next caller to pick up. Of callers that await the same
+        // read, only the one that takes it returns its datagram; the others read again.
+        while (true)
+        {
+            lock (state) pending = state.Pending ?? (state.Pending = udp.ReceiveAsync());
+            try
+            {
+                var result = await pending.WaitAsync(ct).ConfigureAwait(false);
+                lock (state) { if (!ReferenceEquals(state.Pending, pending)) continue; state.Pending = null; }
+                return result;
+            }
+            finally { lock (state) if (pending.IsCompleted && ReferenceEquals(state.Pending, pending)) state.Pending = null; }
+        }
     }
     // En .NET Core 3.1, esta sobre no acepta CancellationToken; envolvemos la
     // sobre existente sin añadir una segunda clase UDP paralela.
