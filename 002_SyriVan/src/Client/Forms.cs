@@ -326,7 +326,8 @@ public sealed class TransferProgressView : Form
 {
     readonly Label description = new() { Dock = DockStyle.Top, Height = 65, AutoEllipsis = true };
     readonly ProgressBar bar = new() { Dock = DockStyle.Bottom, Height = 24, Maximum = 100 };
-    readonly Dictionary<string, TransferProgress> active = [];
+    // Keeps insertion order even after removals, so the last entry is the newest transfer.
+    readonly System.Collections.Specialized.OrderedDictionary active = new();
     readonly System.Windows.Forms.Timer dismiss = new() { Interval = 2500 };
     [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
     internal Func<Form?>? OwnerWindow { get; set; }
@@ -347,7 +348,7 @@ public sealed class TransferProgressView : Form
         dismiss.Stop();
         // The shown entry is the one added most recently; when the last one has just finished, the
         // update itself is shown, so its final state is visible.
-        var current = active.Count > 0 ? active.Values.Last() : progress;
+        var current = active.Count > 0 ? active.Values.Cast<TransferProgress>().Last() : progress;
         bar.Style = current.Total < 0 ? ProgressBarStyle.Marquee : ProgressBarStyle.Continuous;
         // Percent is assigned without clamping, so it has to lie within 0..100 or the assignment
         // throws.

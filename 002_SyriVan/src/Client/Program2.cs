@@ -316,9 +316,6 @@ internal sealed class ViewerSession : IDisposable
         View.SetSelected(false);
         if (clipboard != null) clipboard.Enabled = false;
         wire!.PauseData(true);
-        var showOnAck = selected && focusWanted;
-        View.SetSelected(showOnAck);
-        if (clipboard != null) clipboard.Enabled = showOnAck;
         // Set before the send, so an early acknowledgement still finds it.
         // RunContinuationsAsynchronously keeps the receive loop from running this method's
         // continuation inline.

@@ -89,9 +89,9 @@ internal sealed class ResumeStore
             state.Viewed.RemoveAll(x => x.Grant.Host == grant.Host);
             state.Viewed.RemoveAll(x => x.Grant.ExpiresUtc <= DateTime.UtcNow);
             state.Viewed.Add(new() { Grant = grant, Name = name });
-            // The list is capped at 30 entries, keeping the oldest ones since new entries are
+            // The list is capped at 30 entries, keeping the newest ones since new entries are
             // appended.
-            state.Viewed = state.Viewed.Take(30).ToList();
+            state.Viewed = state.Viewed.Skip(state.Viewed.Count - 30).ToList();
             Save();
         }
     }

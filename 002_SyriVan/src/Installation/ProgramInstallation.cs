@@ -161,13 +161,13 @@ internal static class ProgramInstallation
 
     static void Install(bool companions)
     {
-        // The service is stopped first so its executable is not locked during the copy; on failure
-        // it is restarted only if it had been running.
+        // The service is stopped first so its executable is not locked during the copy; it is started
+        // again afterwards if it had been running, and on success also when companions are installed.
         var restartService = DesktopServiceInstall.StopForUpdate();
         try {
             InstallFiles(companions);
             InstallationReferenceRepair.Machine(InstalledExecutable);
-            if (companions) DesktopServiceInstall.Enable();
+            if (companions || restartService) DesktopServiceInstall.Enable();
         } catch {
             if (restartService) {
                 try { DesktopServiceInstall.Enable(); }

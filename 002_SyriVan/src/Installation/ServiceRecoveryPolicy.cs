@@ -43,7 +43,7 @@ internal static class ServiceStopTransition
                     "SyriVanDesktop no terminó de detenerse en 45 segundos (estado " + status.State + "). No se reemplazó el ejecutable; espera o reinicia Windows e intenta de nuevo.");
             // Process ids seen while pending or running are remembered so the caller can handle
             // them.
-            if (status.State is 4 or 5 or 6 or 7 && status.ProcessId > 0) rememberProcess(status.ProcessId);
+            if (status.State is 2 or 3 or 4 or 5 or 6 or 7 && status.ProcessId > 0) rememberProcess(status.ProcessId);
             // A stop is requested once, and only when the state is 4 or 7 and the service accepts
             // stop (bit 1).
             if (!requestedVisibleStop && status.State is 4 or 7 && (status.Accepted & 1) != 0)
