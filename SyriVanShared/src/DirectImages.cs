@@ -83,9 +83,7 @@ public sealed class DirectImages : IDisposable
             var received = await relay.Receive(offerTimeout.Token);
             // The peer's nonce must be 32 bytes and the offer text at most 4096 characters.
             if (received?.Type != "directOffer" || received.Data?.Length != 32 || received.Text?.Length > 4096) throw new IOException("Negociación 2.5 inválida. Actualiza ambos clientes.");
-            var offerEnvelope = JsonSerializer.Deserialize<Offer>(received.Text ?? "");
-            if (offerEnvelope == null) throw new IOException("Oferta vacía.");
-            Offer offer = offerEnvelope;
+            var offer = JsonSerializer.Deserialize<Offer>(received.Text ?? "") ?? throw new IOException("Oferta vacía.");
             if (offer.Endpoints.Length > 12) throw new IOException("Demasiadas direcciones.");
             // Unparsable, zero-port, non-IPv4, any and broadcast addresses are dropped.
             var candidates = offer.Endpoints.Select(x => Compat.TryParseEndpoint(x, out var ep) ? ep : null)

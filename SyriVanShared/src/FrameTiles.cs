@@ -92,7 +92,7 @@ public static class FrameTiles
 
     public static Update Read(byte[] bytes)
     {
-        if (!IsTiles(bytes) || bytes.Length < 16 || bytes.Length > 8388608) throw new IOException("Fotograma de regiones inválido.");
+        if (!IsTiles(bytes) || bytes.Length < 16 || bytes.Length > Protocol.MaxMessage) throw new IOException("Fotograma de regiones inválido.");
         using var stream = new MemoryStream(bytes, false);
         using var reader = new BinaryReader(stream);
         stream.Position = 4;

@@ -37,7 +37,7 @@ sealed class ScreenImageEncoder : IDisposable
         }
         using var parameters = new EncoderParameters(1);
         // Quality is clamped to 1..100; for example 0 becomes 1 and 150 becomes 100.
-        parameters.Param[0] = new EncoderParameter(Encoder.Quality, (long)Math.Max(1, Math.Min(100, quality)));
+        parameters.Param[0] = new EncoderParameter(Encoder.Quality, Math.Max(1, Math.Min(100, quality)));
         image.Save(memory, jpeg, parameters);
         var best = memory.ToArray(); LastCodec = "JPEG";
         var large = (long)image.Width * image.Height > 262144;

@@ -19,7 +19,7 @@ internal static class NativeInputPlan
         // Prefer a scan-code stroke when the layout maps the key, except for E1-prefixed codes and
         // virtual key 0x13, which fall back to the virtual-key path.
         if ((mapped & 0xff) != 0 && ((mapped >> 8) & 0xff) != 0xe1 && key != 0x13)
-            return new((ushort)0, (ushort)(mapped & 0xff),
+            return new(0, (ushort)(mapped & 0xff),
                 (down ? 0u : 2u) | (((mapped >> 8) & 0xff) == 0xe0 ? 1u : 0u) | 8u);
         // Without a usable scan code, send the virtual key and mark navigation keys and right-side
         // modifiers as extended so they are not read as keypad keys.
@@ -32,9 +32,8 @@ internal static class NativeInputPlan
     /// </summary>
     internal static NativeKeyStroke Up(NativeKeyStroke stroke)
     {
-        NativeKeyStroke result = stroke;
-        result.Flags |= 2u;
-        return result;
+        stroke.Flags |= 2u;
+        return stroke;
     }
 
     internal static bool Modifier(int key) =>
@@ -72,7 +71,7 @@ internal static class NativeInputPlan
         else
         {
             // Unicode down (4) then unicode up (4|2) for the character itself.
-            strokes.Add(new((ushort)0, value, 4)); strokes.Add(new((ushort)0, value, 6));
+            strokes.Add(new(0, value, 4)); strokes.Add(new(0, value, 6));
         }
         strokes.AddRange(releases);
         return strokes;

@@ -17,8 +17,8 @@ namespace SyriVan.Client;
 
 public sealed class UserPreferences
 {
-    public string SelectedTabColor { get; set; } = "#5D308C";
-    public string IdleTabColor { get; set; } = "#E5ECF6";
+    public string SelectedTabColor { get; set; } = TabColors.DefaultSelected;
+    public string IdleTabColor { get; set; } = TabColors.DefaultIdle;
     public string OperatorName { get; set; } = Environment.UserName;
     public int SendWidth { get; set; } = 1920;
     public int VisualSettingsVersion { get; set; }

@@ -100,7 +100,7 @@ internal static class InstallationReferenceRepair
                     found = true;
                     if (inspect)
                         return true;
-                    using var writable = baseKey.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\App Paths\" + child, true)
+                    using var writable = baseKey.OpenSubKey(AppPaths + @"\" + child, true)
                         ?? throw new IOException("No se pudo actualizar la referencia de SyriVan.");
                     writable.SetValue("", installed, RegistryValueKind.String);
                     writable.SetValue("Path", directory, RegistryValueKind.String);

@@ -183,17 +183,17 @@ internal static class ProgramInstallation
         var target = InstalledExecutable;
         if (companions) {
             var sourceDirectory = Path.GetDirectoryName(source)!;
-            var healthDirectory = Path.GetDirectoryName(target)!;
+            var targetDirectory = Path.GetDirectoryName(target)!;
             // Links are rejected in the target directory before any file is written there.
-            ExecutableInstaller.RejectLinks(healthDirectory);
+            ExecutableInstaller.RejectLinks(targetDirectory);
             // When source and target directory are the same, only the executable is copied, since
             // the companion files are already in place.
-            if (!InstallationPaths.Same(sourceDirectory, healthDirectory)) {
+            if (!InstallationPaths.Same(sourceDirectory, targetDirectory)) {
                 var files = new List<KeyValuePair<string,string>>();
                 foreach (var file in Directory.GetFiles(sourceDirectory)) {
                     var extension = Path.GetExtension(file).ToLowerInvariant();
                     if (!InstallationPaths.Same(file, source) && new[] { ".dll", ".json", ".config" }.Contains(extension))
-                        files.Add(new(file, Path.Combine(healthDirectory, Path.GetFileName(file))));
+                        files.Add(new(file, Path.Combine(targetDirectory, Path.GetFileName(file))));
                 }
                 // The executable is added last, after its .dll, .json and .config files.
                 files.Add(new(source, target));
@@ -275,7 +275,7 @@ internal static class ProgramInstallation
         using var ready = new EventWaitHandle(false, EventResetMode.ManualReset, @"Local\SyriVan-Update-" + readyName);
         using var failed = new EventWaitHandle(false, EventResetMode.ManualReset, @"Local\SyriVan-Update-" + failedName);
         using var current = Process.GetCurrentProcess();
-        var args = "--azul-update-controller --wait-for-exit " + current.Id + " --ready " + readyName + " --failed " + failedName;
+        var args = UpdateFlag + " --wait-for-exit " + current.Id + " --ready " + readyName + " --failed " + failedName;
         if (int.TryParse(Environment.GetEnvironmentVariable("SYRIVAN_LAUNCHER_PID"), out var launcher) && launcher > 0)
             args += " --wait-for-launcher " + launcher;
         using var helper = StartHelper(file, args, false);
@@ -287,7 +287,7 @@ internal static class ProgramInstallation
 
     static void UpdateController(string[] args)
     {
-        var install = "--azul-install-files --wait-for-exit " + Argument(args, "--wait-for-exit");
+        var install = InstallFlag + " --wait-for-exit " + Argument(args, "--wait-for-exit");
         if (args.Contains("--wait-for-launcher"))
             install += " --wait-for-launcher " + Argument(args, "--wait-for-launcher");
         // Ready is signalled once the elevated helper has started, so the old process can exit and

@@ -31,13 +31,13 @@ internal static class ServiceStopTransition
     internal static bool Stop(Func<ServiceStopState> query, Func<int> requestStop, Action<int> rememberProcess, Action<int> delay, Func<long> now, int timeout = 45_000)
     {
         var started = now();
-        var requestedDuringStop = false;
+        var wasRunning = false;
         var requestedVisibleStop = false;
         while (true)
         {
             var status = query();
-            if (status.State == 1) return requestedDuringStop;
-            requestedDuringStop = true;
+            if (status.State == 1) return wasRunning;
+            wasRunning = true;
             if (now() - started >= timeout)
                 throw new System.IO.IOException(
                     "SyriVanDesktop no terminó de detenerse en 45 segundos (estado " + status.State + "). No se reemplazó el ejecutable; espera o reinicia Windows e intenta de nuevo.");
