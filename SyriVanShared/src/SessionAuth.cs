@@ -104,7 +104,7 @@ public static class SessionAuth
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
         timeout.CancelAfter(TimeSpan.FromSeconds(25));
         string id = Protocol.Secret(16);
-        await wire.Send(new("incoming", id, "2.5|" + mode + (mode == "resume" ? "|" + ticket + "|" + viewer : "")), timeout.Token);
+        await wire.Send(new("incoming", id, Protocol.Version + "|" + mode + (mode == "resume" ? "|" + ticket + "|" + viewer : "")), timeout.Token);
         // 2.5 es estricto: no se reutilizan identificadores ni intercambios anteriores.
         var challenge = await wire.Receive(timeout.Token);
         // The challenge must echo this request's fresh id and exact version, so a replayed or
